@@ -6,7 +6,6 @@ using Landfall.TABS.AI.Components.Tags;
 using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
 using Landfall.TABS.WinConditions;
-using Landfall.TABS.Workshop;
 using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using Mono.Cecil.Cil;
@@ -16,7 +15,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 

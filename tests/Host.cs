@@ -1,0 +1,21 @@
+using System;
+using System.IO;
+using WeldeNo.Example;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WeldeNo.Tests
+{
+    /// <summary>Plays a scenario through the example's runner and returns what it printed.</summary>
+    static class Host
+    {
+        public static string NewConfig() { var dir = Path.Combine(Path.GetTempPath(), "siege-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return dir; }
+        public static string Run(string script, string configDir = null)
+        {
+            var output = new StringWriter(); var previous = Console.Out; Console.SetOut(output);
+            try { ScenarioRunner.Run(script.Split('\n'), configDir ?? NewConfig()); } finally { Console.SetOut(previous); }
+            return output.ToString();
+        }
+    }
+}
