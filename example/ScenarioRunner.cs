@@ -80,6 +80,7 @@ namespace WeldeNo.Example
                     foreach (var key in keys) Input.SetKey(key, true);
                     PlayerLoop.Frame();
                     foreach (var key in keys) Input.SetKey(key, false);
+                    PlayerLoop.Frame();
                     return;
                 case "click": Click(line.Substring(5).Trim()); return;
                 case "altclick":
