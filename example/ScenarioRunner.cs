@@ -63,7 +63,7 @@ namespace WeldeNo.Example
             ServiceLocator.RegisterService(new RuntimeReferenceService());
         }
 
-        void Unload() { if (loader != null) Object.Destroy(loader); loader = null; World.Active = null; }
+        void Unload() { if (loader != null) Object.Destroy(loader); loader = null; }
 
         static BaseGameMode Mode { get { return ServiceLocator.GetService<GameModeService>().CurrentGameMode; } }
         static float Number(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }
@@ -114,7 +114,7 @@ namespace WeldeNo.Example
                 case "focus": PlayerLoop.Focus(words[1] == "on"); break;
                 case "show": Show(); return;
                 case "units": Units(); return;
-                case "quit": Unload(); return;
+                case "quit": Unload(); break;
                 default: Console.WriteLine("unknown command: " + words[0]); return;
             }
             PlayerLoop.Frame();

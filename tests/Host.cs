@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using WeldeNo.Example;
 using Xunit;
@@ -11,10 +12,12 @@ namespace WeldeNo.Tests
     static class Host
     {
         public static string NewConfig() { var dir = Path.Combine(Path.GetTempPath(), "siege-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return dir; }
-        public static string Run(string script, string configDir = null)
+        public static string Run(string script, string configDir = null) { return Run(script.Split('\n'), configDir); }
+        /// <summary>The runner reads the lines one at a time, so a test's own iterator can act between them.</summary>
+        public static string Run(IEnumerable<string> lines, string configDir = null)
         {
             var output = new StringWriter(); var previous = Console.Out; Console.SetOut(output);
-            try { ScenarioRunner.Run(script.Split('\n'), configDir ?? NewConfig()); } finally { Console.SetOut(previous); }
+            try { ScenarioRunner.Run(lines, configDir ?? NewConfig()); } finally { Console.SetOut(previous); }
             return output.ToString();
         }
     }
