@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -149,6 +150,24 @@ namespace WeldeNo.Tests
             Assert.Contains("pointer target Menu pointer target: active (x:0, y:0, width:1280, height:720)", After(output, "drag -10 -10"));
             Assert.Contains("pointer target Menu pointer target: active (x:794, y:80, width:470, height:565)", After(output, "wait 0.1"));
             Assert.Single(After(output, "units").Split("Red Knight"), s => s.Contains("| active"));
+        }
+
+        /// <summary>Alt stays held from the press to the release, around a loss of focus mid-drag.</summary>
+        static IEnumerable<string> DragAcrossAFocusLoss(string focus)
+        {
+            foreach (var line in (Army + Open + "click Waves").Split('\n')) yield return line;
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.LeftAlt, true);
+            foreach (var line in new[] { "press -20 0", focus, "drag -20 10", "release" }) yield return line;
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.LeftAlt, false);
+            yield return "wait 0.1"; yield return "show";
+        }
+
+        [Theory]
+        [InlineData("focus off", 1)]
+        [InlineData("focus on", 3)]
+        public void LosingFocusEndsASelectionDrag(string focus, int picked)
+        {
+            Assert.Contains("  Attacker wave 1 | " + picked + " units\n", Host.Run(DragAcrossAFocusLoss(focus)));
         }
 
         [Fact]
