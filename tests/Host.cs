@@ -16,8 +16,8 @@ namespace WeldeNo.Tests
         /// <summary>The runner reads the lines one at a time, so a test's own iterator can act between them.</summary>
         public static string Run(IEnumerable<string> lines, string configDir = null)
         {
-            var output = new StringWriter(); var previous = Console.Out; Console.SetOut(output);
-            try { ScenarioRunner.Run(lines, configDir ?? NewConfig()); } finally { Console.SetOut(previous); }
+            var output = new StringWriter(); var previous = Console.Out; Console.SetOut(output); var dir = configDir ?? NewConfig();
+            try { ScenarioRunner.Run(lines, dir); } finally { Console.SetOut(previous); if (configDir == null) Directory.Delete(dir, true); }
             return output.ToString();
         }
     }

@@ -29,6 +29,7 @@ namespace WeldeNo.Tests
             var output = Host.Run("key LeftAlt S\nshow", dir);
             Assert.Contains("  [x] Enable Siege\n", output);
             Assert.Contains("  Number of waves: 3\n", output);
+            Directory.Delete(dir, true);
         }
 
         static int Count(string text, string part) { int count = 0; foreach (var line in text.Split('\n')) if (line.Contains(part)) count++; return count; }

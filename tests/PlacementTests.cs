@@ -37,6 +37,7 @@ namespace WeldeNo.Tests
             Assert.Contains("  Attacker wave 1 | 0 units\n", waves);
             Assert.Contains("  [Attacker pool]\n", Shown(output, 2));
             Assert.Contains("  Shield | 100.0% per draw\n", Shown(output, 2));
+            Directory.Delete(dir, true);
         }
 
         [Fact]

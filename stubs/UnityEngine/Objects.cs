@@ -16,14 +16,12 @@ namespace UnityEngine
         public string name { get; set; }
         public Object() { Live.Add(this); }
         public int GetInstanceID() { return id; }
-        public override string ToString() { return name; }
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = ReferenceEquals(a, null) || a.destroyed, bNull = ReferenceEquals(b, null) || b.destroyed;
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return o != null; }
         public override bool Equals(object other) { return ReferenceEquals(this, other); }
         public override int GetHashCode() { return id; }
         /// <summary>Destroys at once: a GameObject takes its children and components with it, and each MonoBehaviour gets OnDestroy.</summary>
