@@ -19,29 +19,25 @@ namespace WeldeNo.Tests
     /// <summary>Rounds, waves, spawning, victory, failure, reset and unload, in battle.</summary>
     public class BattleTests
     {
-        const string Open = "key LeftAlt S\nclick Enable Siege\n";
-        static string Repeat(string line, int count) { return string.Concat(Enumerable.Repeat(line + "\n", count)); }
-        static readonly string OneWave = Repeat("click -", 9), TwoWaves = Repeat("click -", 8);
+        static readonly string OneWave = Host.Repeat("click -", 9), TwoWaves = Host.Repeat("click -", 8);
         const string Army = "place Blue Shield 10 0\nplace Red Knight -20 0\nplace Red Knight -20 5\n";
-        static string Shown(string output, int n) { return output.Split("> show\n")[n].Split("\n> ")[0]; }
-        static string Listed(string output, int n) { return output.Split("> units\n")[n].Split("\n> ")[0]; }
         static int Count(string text, string part) { return text.Split(part).Length - 1; }
 
         [Fact]
         public void BattleStartHidesWaveTemplatesAndTheirCrew()
         {
-            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight -20 0\nplace Red Cannon -20 8 base Leg_Tank crew 2\n" + Open + OneWave + "click Waves\naltclick -20 0\naltclick -20 8\nbattle\nunits");
+            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight -20 0\nplace Red Cannon -20 8 base Leg_Tank crew 2\n" + Host.Open + OneWave + "click Waves\naltclick -20 0\naltclick -20 8\nbattle\nunits");
             Assert.Contains("[Siege] Battle movement hooks active.", output);
             Assert.Contains("[Siege] Custom siege prepared: Red attacks.", output);
             Assert.Contains("[Siege] Concealed 2 mounted crew unit(s) alongside their assigned wave cannon(s).", output);
             Assert.Contains("[Siege] Battle started; first wave after 10 seconds.", output);
-            Assert.Equal(4, Count(Listed(output, 1), "| hidden |"));
-            Assert.Contains("Red Cannon Crew", Listed(output, 1));
+            Assert.Equal(4, Count(Host.Listed(output, 1), "| hidden |"));
+            Assert.Contains("Red Cannon Crew", Host.Listed(output, 1));
         }
 
         [Theory]
         [InlineData("")]
-        [InlineData(Open + "leave\n")]
+        [InlineData(Host.Open + "leave\n")]
         public void WithSiegeOffOrOutsideASandboxTheBattleIsTheGamesOwn(string before)
         {
             var output = Host.Run(Army + before + "battle\nwait 6");
@@ -57,9 +53,9 @@ namespace WeldeNo.Tests
         [InlineData("place Red Knight -20 0\nclick Defender reinforcements\n{one}click Waves\naltclick -20 0\nclick Defenders 2\naltclick 10 0\n", "Leave at least one defender outside the reinforcement groups.")]
         public void EachRuleOfPrepareStopsTheRoundAndRestoresTheGamesVictory(string setup, string message)
         {
-            var output = Host.Run("place Blue Shield 10 0\n" + Open + setup.Replace("{one}", OneWave).Replace("{two}", TwoWaves) + "battle\nwait 0.5\nshow\nunits\nwait 5");
-            Assert.Contains("  Siege stopped: " + message + " | Native victory restored.\n", Shown(output, 1));
-            Assert.DoesNotContain("| hidden |", Listed(output, 1));
+            var output = Host.Run("place Blue Shield 10 0\n" + Host.Open + setup.Replace("{one}", OneWave).Replace("{two}", TwoWaves) + "battle\nwait 0.5\nshow\nunits\nwait 5");
+            Assert.Contains("  Siege stopped: " + message + " | Native victory restored.\n", Host.Shown(output, 1));
+            Assert.DoesNotContain("| hidden |", Host.Listed(output, 1));
             Assert.DoesNotContain("Battle movement hooks active", output);
             Assert.Contains("(Elimination)", output);
         }
@@ -67,30 +63,30 @@ namespace WeldeNo.Tests
         [Fact]
         public void CustomWavesWaitForAClearFieldAndTheDefendersWinAfterTheLast()
         {
-            var output = Host.Run("place Blue Shield 14 0\nplace Blue Archer 10 5\nplace Red Knight -40 0\nplace Red Knight -40 5\n" + Open + "click Defender reinforcements\n" + TwoWaves
-                + "click -5\nclick -5\n" + Repeat("click -5 2", 8) + "click Waves\naltclick -40 0\nclick \"2: 0\"\naltclick -40 5\nclick Defenders 2\naltclick 10 5\n"
+            var output = Host.Run("place Blue Shield 14 0\nplace Blue Archer 10 5\nplace Red Knight -40 0\nplace Red Knight -40 5\n" + Host.Open + "click Defender reinforcements\n" + TwoWaves
+                + "click -5\nclick -5\n" + Host.Repeat("click -5 2", 8) + "click Waves\naltclick -40 0\nclick \"2: 0\"\naltclick -40 5\nclick Defenders 2\naltclick 10 5\n"
                 + "click Defenders\naltclick 14 0\nclick Apply hold position\n"
                 + "battle\nwait 1\nwait 7\nshow\nkill Red\nwait 1\nshow\nwait 5\nunits\nkill Red\nwait 0.5\nshow");
             Assert.Contains("[Siege] Dispatching custom wave 1 with 1 attackers.", output);
             Assert.Contains("[Siege] Wave 1 deployed; planned units=1; relocated=0; deferred attempts=0", output);
-            Assert.Contains("  Waiting for attackers to be eliminated\n", Shown(output, 1));
+            Assert.Contains("  Waiting for attackers to be eliminated\n", Host.Shown(output, 1));
             Assert.DoesNotContain("wave 2", output.Split("> kill Red")[0]);
-            Assert.Contains("  Next wave: 4s\n", Shown(output, 2));
-            var second = Listed(output, 1);
+            Assert.Contains("  Next wave: 4s\n", Host.Shown(output, 2));
+            var second = Host.Listed(output, 1);
             Assert.True(second.IndexOf("Blue Archer", second.IndexOf("| hidden |")) < second.LastIndexOf("Red Knight"), "the defender group spawns before its wave");
             Assert.Contains("[Siege] Blue wins! Waves deployed: 2 | Waves survived: 2", output);
             Assert.Contains("Winner: Blue (Siege)", output);
-            Assert.Contains("  Blue wins! Waves deployed: 2 | Waves survived: 2\n  Sent: 2 attackers / 1 defenders | Survived: 2 waves\n", Shown(output, 3));
+            Assert.Contains("  Blue wins! Waves deployed: 2 | Waves survived: 2\n  Sent: 2 attackers / 1 defenders | Survived: 2 waves\n", Host.Shown(output, 3));
         }
 
         [Fact]
         public void WithoutWaitingTheIntervalSendsTheNextWaveAndLosingAllDefendersEndsTheRound()
         {
-            var output = Host.Run("place Blue Shield 14 0\nplace Red Knight -40 0\nplace Red Knight -40 5\n" + Open + TwoWaves + "click -5\nclick -5\n" + Repeat("click -5 2", 8)
+            var output = Host.Run("place Blue Shield 14 0\nplace Red Knight -40 0\nplace Red Knight -40 5\n" + Host.Open + TwoWaves + "click -5\nclick -5\n" + Host.Repeat("click -5 2", 8)
                 + "click Wait until attackers are eliminated\nclick Waves\naltclick -40 0\nclick \"2: 0\"\naltclick -40 5\nbattle\nwait 6.5\nshow\nkill Blue\nwait 0.5");
             Assert.Contains("[Siege] Dispatching custom wave 2 with 1 attackers.", output);
-            Assert.Contains("  ATTACKERS  2\n", Shown(output, 1));
-            Assert.Contains("  Final wave: clear remaining attackers\n", Shown(output, 1));
+            Assert.Contains("  ATTACKERS  2\n", Host.Shown(output, 1));
+            Assert.Contains("  Final wave: clear remaining attackers\n", Host.Shown(output, 1));
             Assert.Contains("[Siege] Red wins! Waves deployed: 2 | Waves survived: 0", output);
             Assert.Contains("Winner: Red (Siege)", output);
         }
@@ -104,12 +100,12 @@ namespace WeldeNo.Tests
         [Fact]
         public void SpawnsTakeTheTemplatesSpotThenSafeSpotsAroundItAFewPerTick()
         {
-            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight -20 0\n" + Open + "click Endless Siege\n" + Repeat("click -", 5) + "click -5\nclick -5\nbattle\nwait 0.6\nshow\nunits\nwait 0.2\nunits\nwait 0.2\nunits");
-            Assert.Contains("  ENDLESS | Wave 0 / ∞\n", Shown(output, 1));
-            Assert.Contains("  Deploying wave 1 | 5 pending\n", Shown(output, 1));
-            Assert.Empty(Positions(Listed(output, 1), "Red Knight"));
-            Assert.Equal(4, Positions(Listed(output, 2), "Red Knight").Count);
-            var spots = Positions(Listed(output, 3), "Red Knight");
+            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight -20 0\n" + Host.Open + "click Endless Siege\n" + Host.Repeat("click -", 5) + "click -5\nclick -5\nbattle\nwait 0.6\nshow\nunits\nwait 0.2\nunits\nwait 0.2\nunits");
+            Assert.Contains("  ENDLESS | Wave 0 / ∞\n", Host.Shown(output, 1));
+            Assert.Contains("  Deploying wave 1 | 5 pending\n", Host.Shown(output, 1));
+            Assert.Empty(Positions(Host.Listed(output, 1), "Red Knight"));
+            Assert.Equal(4, Positions(Host.Listed(output, 2), "Red Knight").Count);
+            var spots = Positions(Host.Listed(output, 3), "Red Knight");
             Assert.Equal(5, spots.Count);
             Assert.Contains("[Siege] Wave 1 deployed; planned units=5; relocated=4; deferred attempts=0", output);
             foreach (var a in spots) foreach (var b in spots)
@@ -119,23 +115,23 @@ namespace WeldeNo.Tests
         [Fact]
         public void EndlessWavesGrowUnlockReinforceAndStopAtTheMaximum()
         {
-            var output = Host.Run("place Blue Shield 10 0\nplace Blue Archer 10 5\nplace Red Knight -20 0\nplace Red Archer -20 8\n" + Open + "click Endless Siege\nclick Wait until attackers are eliminated\nclick Defender reinforcements\n"
-                + Repeat("click -", 8) + "click - 2\nclick + 3\nclick + 3\nclick -5\nclick -5\n" + Repeat("click -5 2", 8) + "click - 4\nclick Roster\nclick +1 2\nclick Defenders 2\naltclick 10 5\n"
+            var output = Host.Run("place Blue Shield 10 0\nplace Blue Archer 10 5\nplace Red Knight -20 0\nplace Red Archer -20 8\n" + Host.Open + "click Endless Siege\nclick Wait until attackers are eliminated\nclick Defender reinforcements\n"
+                + Host.Repeat("click -", 8) + "click - 2\nclick + 3\nclick + 3\nclick -5\nclick -5\n" + Host.Repeat("click -5 2", 8) + "click - 4\nclick Roster\nclick +1 2\nclick Defenders 2\naltclick 10 5\n"
                 + "battle\nwait 1\nunits\nkill Red\nwait 6\nshow\nkill Red\nwait 1\nshow");
             Assert.Contains("[Siege] Dispatching wave 1 | attackers=2 | target units=2 | eligible types=1 | newly unlocked=1", output);
-            Assert.Empty(Positions(Listed(output, 1), "Red Archer"));
-            Assert.Equal(2, Positions(Listed(output, 1), "Red Knight").Count);
+            Assert.Empty(Positions(Host.Listed(output, 1), "Red Archer"));
+            Assert.Equal(2, Positions(Host.Listed(output, 1), "Red Knight").Count);
             Assert.Contains("[Siege] Dispatching wave 2 | attackers=3 | target units=3 | eligible types=2 | newly unlocked=1", output);
-            Assert.Contains("  ENDLESS | Wave 2 / 2\n", Shown(output, 1));
-            Assert.Contains("  Final wave: clear remaining attackers\n  Sent: 5 attackers / 1 defenders", Shown(output, 1));
-            Assert.Contains("  Blue wins! Waves deployed: 2 | Waves survived: 2\n", Shown(output, 2));
+            Assert.Contains("  ENDLESS | Wave 2 / 2\n", Host.Shown(output, 1));
+            Assert.Contains("  Final wave: clear remaining attackers\n  Sent: 5 attackers / 1 defenders", Host.Shown(output, 1));
+            Assert.Contains("  Blue wins! Waves deployed: 2 | Waves survived: 2\n", Host.Shown(output, 2));
         }
 
         [Fact]
         public void NoEndlessWaveStartsWhileLiveAttackersFillTheCap()
         {
-            var output = Host.Run("place Blue Shield 14 0\nplace Red Knight -40 0\n" + Open + "click Endless Siege\nclick Wait until attackers are eliminated\nclick -5\nclick -5\n" + Repeat("click -5 2", 8)
-                + "click Advanced\n" + Repeat("click - 2", 9) + "click Defenders\naltclick 14 0\nclick Apply hold position\nbattle\nwait 8\nkill Red 1\nwait 0.5");
+            var output = Host.Run("place Blue Shield 14 0\nplace Red Knight -40 0\n" + Host.Open + "click Endless Siege\nclick Wait until attackers are eliminated\nclick -5\nclick -5\n" + Host.Repeat("click -5 2", 8)
+                + "click Advanced\n" + Host.Repeat("click - 2", 9) + "click Defenders\naltclick 14 0\nclick Apply hold position\nbattle\nwait 8\nkill Red 1\nwait 0.5");
             Assert.Contains("cap=10", output);
             Assert.DoesNotContain("Dispatching wave 2", output.Split("> kill Red 1")[0]);
             Assert.Contains("[Siege] Dispatching wave 2 | attackers=1 |", output);
@@ -144,14 +140,14 @@ namespace WeldeNo.Tests
         [Fact]
         public void TheGamesVictoryIsHeldBackWhileARoundIsArmed()
         {
-            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight -20 0\n" + Open + OneWave + "click Waves\naltclick -20 0\nbattle\nwait 5\nshow");
-            Assert.Contains("  ATTACKERS  0\n", Shown(output, 1));
+            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight -20 0\n" + Host.Open + OneWave + "click Waves\naltclick -20 0\nbattle\nwait 5\nshow");
+            Assert.Contains("  ATTACKERS  0\n", Host.Shown(output, 1));
             Assert.DoesNotContain("Winner", output);
         }
 
         static IEnumerable<string> ArmedRound(params string[] then)
         {
-            foreach (var line in (Army + Open + OneWave + "click Waves\naltclick -20 0\nbattle\nwait 0.5").Split('\n')) yield return line;
+            foreach (var line in (Army + Host.Open + OneWave + "click Waves\naltclick -20 0\nbattle\nwait 0.5").Split('\n')) yield return line;
             foreach (var line in then) yield return line;
             yield return "wait 0.1"; yield return "units";
         }
@@ -174,8 +170,8 @@ namespace WeldeNo.Tests
             var output = Host.Run(how == "siege off" ? SiegeTurnedOff() : ArmedRound(how));
             var after = output.Substring(output.LastIndexOf("> wait 0.5"));
             Assert.Contains("[Siege] Battle movement hooks released; native movement available to other mods.", after);
-            Assert.DoesNotContain("| hidden |", Listed(output, 1));
-            Assert.Contains("Red Knight", Listed(output, 1));
+            Assert.DoesNotContain("| hidden |", Host.Listed(output, 1));
+            Assert.Contains("Red Knight", Host.Listed(output, 1));
         }
 
         static IEnumerable<string> WithAnotherMode(string script)
@@ -188,9 +184,9 @@ namespace WeldeNo.Tests
         [Fact]
         public void AnotherGameModeStopsSelectionAndBattleStart()
         {
-            var output = Host.Run(WithAnotherMode(Army + Open + "wait 0.1\nshow\nclick Waves\naltclick -20 0\nwait 0.6\nshow\nbattle\nwait 0.5"));
-            Assert.Contains("  Disable MelsavelEndlessSurvival first.\n", Shown(output, 1));
-            Assert.Contains("  Attacker wave 1 | 0 units\n", Shown(output, 2));
+            var output = Host.Run(WithAnotherMode(Army + Host.Open + "wait 0.1\nshow\nclick Waves\naltclick -20 0\nwait 0.6\nshow\nbattle\nwait 0.5"));
+            Assert.Contains("  Disable MelsavelEndlessSurvival first.\n", Host.Shown(output, 1));
+            Assert.Contains("  Attacker wave 1 | 0 units\n", Host.Shown(output, 2));
             Assert.DoesNotContain("siege prepared", output);
         }
 
@@ -205,8 +201,8 @@ namespace WeldeNo.Tests
         {
             var output = Host.Run(QuitMidRound());
             Assert.Contains("> quit\n[Info   :Siege Mod] [Siege] Battle movement hooks released", output);
-            Assert.Equal("menu: not drawn", Shown(output, 1));
-            Assert.DoesNotContain("| hidden |", Listed(output, 1));
+            Assert.Equal("menu: not drawn", Host.Shown(output, 1));
+            Assert.DoesNotContain("| hidden |", Host.Listed(output, 1));
         }
     }
 }

@@ -11,25 +11,22 @@ namespace WeldeNo.Tests
     /// <summary>Hold Position, idle defenders, target repair and the round-scoped battle hooks.</summary>
     public class GuardTests
     {
-        const string Open = "key LeftAlt S\nclick Enable Siege\n";
-        static string Repeat(string line, int count) { return string.Concat(Enumerable.Repeat(line + "\n", count)); }
-        static readonly string OneWave = Repeat("click -", 9);
-        static string Listed(string output, int n) { return output.Split("> units\n")[n].Split("\n> ")[0]; }
+        static readonly string OneWave = Host.Repeat("click -", 9);
         static string Line(string listing, string unit) { return listing.Split('\n').First(l => l.StartsWith(unit)); }
 
         [Fact]
         public void HeldDefendersStandAndStrikeWhileOthersWalk()
         {
-            var output = Host.Run("place Blue Shield 10 0\nplace Blue Archer 10 20\nplace Red Knight -20 0\nplace Red Knight -30 0\n" + Open + OneWave + "click -5\nclick -5\n"
+            var output = Host.Run("place Blue Shield 10 0\nplace Blue Archer 10 20\nplace Red Knight -20 0\nplace Red Knight -30 0\n" + Host.Open + OneWave + "click -5\nclick -5\n"
                 + "click Waves\naltclick -30 0\nclick Defenders\naltclick 10 0\nclick Apply hold position\nbattle\nwait 1\nunits\nwait 11\nunits");
             Assert.Contains("[Siege] Hold Position native stride gate installed (round-scoped IL hook).", output);
             Assert.Contains("[Siege] Hold Position input animation guard installed.", output);
             Assert.Contains("[Siege] Hold Position assignments: 1 | native stride gate=True", output);
-            var early = Listed(output, 1);
+            var early = Host.Listed(output, 1);
             Assert.StartsWith("Blue Shield #", Line(early, "Blue Shield"));
             Assert.Contains("| active | alive | (10.0, 0.0, 0.0) | speed 0.0 | idle | target Red Knight", Line(early, "Blue Shield"));
             Assert.Contains("| speed 4.0 | walking |", Line(early, "Blue Archer"));
-            var late = Listed(output, 2);
+            var late = Host.Listed(output, 2);
             Assert.Contains("| alive | (10.0, 0.0, 0.0) |", Line(late, "Blue Shield"));
             Assert.DoesNotContain("| active | alive", string.Join("\n", late.Split('\n').Where(l => l.StartsWith("Red"))));
             var reports = output.Split('\n').Count(l => l.Contains("[Siege] Hold blocked speed request | Shield #"));
@@ -39,7 +36,7 @@ namespace WeldeNo.Tests
         /// <summary>Gives each Blue unit a stride's input and speed, calls the game's Move, and records how far each went.</summary>
         static IEnumerable<string> StrideDuringHold(Dictionary<string, float> moved)
         {
-            foreach (var line in ("place Blue Shield 10 0\nplace Blue Archer 10 20\nplace Red Knight -20 0\n" + Open + "click Endless Siege\nclick Defenders\naltclick 10 0\nclick Apply hold position\nbattle\nwait 0.5").Split('\n')) yield return line;
+            foreach (var line in ("place Blue Shield 10 0\nplace Blue Archer 10 20\nplace Red Knight -20 0\n" + Host.Open + "click Endless Siege\nclick Defenders\naltclick 10 0\nclick Apply hold position\nbattle\nwait 0.5").Split('\n')) yield return line;
             foreach (var unit in Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue)) {
                 var start = unit.transform.position;
                 typeof(UnitAPI).GetProperty("MovementSpeed").SetValue(unit.api, 4f);
@@ -61,7 +58,7 @@ namespace WeldeNo.Tests
 
         static IEnumerable<string> IdleBeforeTheFirstWave(List<Vector3> looks)
         {
-            foreach (var line in ("place Blue Shield 10 0\nplace Blue Archer 10 5\nplace Red Knight -20 0\n" + Open + OneWave + "click Waves\naltclick -20 0\nbattle\nwait 5\nunits").Split('\n')) yield return line;
+            foreach (var line in ("place Blue Shield 10 0\nplace Blue Archer 10 5\nplace Red Knight -20 0\n" + Host.Open + OneWave + "click Waves\naltclick -20 0\nbattle\nwait 5\nunits").Split('\n')) yield return line;
             looks.AddRange(Object.FindObjectsOfType<Unit>().Where(u => u.Team == Team.Blue).Select(u => u.api.LookDirection));
         }
 
@@ -70,8 +67,8 @@ namespace WeldeNo.Tests
         {
             var looks = new List<Vector3>();
             var output = Host.Run(IdleBeforeTheFirstWave(looks));
-            Assert.Contains("Blue Shield", Listed(output, 1));
-            foreach (var line in Listed(output, 1).Split('\n').Where(l => l.StartsWith("Blue")))
+            Assert.Contains("Blue Shield", Host.Listed(output, 1));
+            foreach (var line in Host.Listed(output, 1).Split('\n').Where(l => l.StartsWith("Blue")))
                 Assert.Matches(@"\| active \| alive \| \(10\.0, 0\.0, [05]\.0\) \| speed 0\.0 \| idle \| target -$", line);
             Assert.Equal(2, looks.Count);
             Assert.All(looks, look => Assert.Equal(Vector3.zero, look));
@@ -80,8 +77,8 @@ namespace WeldeNo.Tests
         [Fact]
         public void TargetsOnHiddenTemplatesTurnToTheNearestLiveOpponent()
         {
-            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight 0 0\nplace Red Archer -40 0\n" + Open + OneWave + "click Waves\naltclick 0 0\nbattle\nwait 1\nunits");
-            var listing = Listed(output, 1);
+            var output = Host.Run("place Blue Shield 10 0\nplace Red Knight 0 0\nplace Red Archer -40 0\n" + Host.Open + OneWave + "click Waves\naltclick 0 0\nbattle\nwait 1\nunits");
+            var listing = Host.Listed(output, 1);
             Assert.Contains("| target Red Archer #", Line(listing, "Blue Shield"));
             Assert.Contains("| hidden |", Line(listing, "Red Knight"));
             Assert.DoesNotContain("target Red Knight", listing);
@@ -95,7 +92,7 @@ namespace WeldeNo.Tests
 
         static IEnumerable<string> TwoRounds(List<int> counts)
         {
-            var script = "place Blue Shield 10 0\nplace Red Knight -20 0\nplace Red Knight -20 5\n" + Open + OneWave + "click -5\nclick -5\nclick Waves\naltclick -20 0\n";
+            var script = "place Blue Shield 10 0\nplace Red Knight -20 0\nplace Red Knight -20 5\n" + Host.Open + OneWave + "click -5\nclick -5\nclick Waves\naltclick -20 0\n";
             foreach (var line in script.Split('\n')) yield return line;
             counts.Add(Owners("SetMovementSpeed"));
             foreach (var round in new[] { 1, 2 }) {

@@ -7,12 +7,9 @@ namespace WeldeNo.Tests
     /// <summary>The menu, selections, placement guard and rebinding, in sandbox placement.</summary>
     public class PlacementTests
     {
-        const string Open = "key LeftAlt S\nclick Enable Siege\n";
         const string Army = "place Red Knight -20 0\nplace Red Knight -20 5\nplace Red Archer -20 10\nplace Blue Shield 0 0\nplace Blue Shield 0 5\n";
 
         static string After(string output, string command) { return output.Substring(output.LastIndexOf("> " + command)); }
-        /// <summary>What the n-th show (from 1) printed.</summary>
-        static string Shown(string output, int n) { return output.Split("> show\n")[n].Split("\n> ")[0]; }
 
         [Fact]
         public void AltSShowsAndHidesTheMenuAndOnlyInASandbox()
@@ -27,23 +24,23 @@ namespace WeldeNo.Tests
         public void MatchTabChangesLandInTheConfigFile()
         {
             var dir = Host.NewConfig();
-            var output = Host.Run(Army + Open + "click Waves\naltclick -20 0\nclick Match\nclick Switch sides\nclick Configure waves\nwait 0.1\nshow\nclick Match\nclick +\nclick +5\nclick -5 2\n"
+            var output = Host.Run(Army + Host.Open + "click Waves\naltclick -20 0\nclick Match\nclick Switch sides\nclick Configure waves\nwait 0.1\nshow\nclick Match\nclick +\nclick +5\nclick -5 2\n"
                 + "click Wait until attackers are eliminated\nclick Defender reinforcements\nclick Endless Siege\nclick + 4\nclick Configure roster\nwait 0.1\nshow", dir);
             var config = File.ReadAllText(Path.Combine(dir, "melsavel.tabs.siege.cfg"));
             foreach (var setting in new[] { "Enabled = true", "Endless = true", "RedAttacks = false", "DefenderReinforcements = true", "Count = 11", "DefenderEvery = 4", "FirstDelay = 15", "Interval = 40", "WaitUntilClear = false" })
                 Assert.Contains("\n" + setting + "\n", config);
-            var waves = Shown(output, 1);
+            var waves = Host.Shown(output, 1);
             Assert.Contains("  Sides changed; assignments cleared.\n", waves);
             Assert.Contains("  Attacker wave 1 | 0 units\n", waves);
-            Assert.Contains("  [Attacker pool]\n", Shown(output, 2));
-            Assert.Contains("  Shield | 100.0% per draw\n", Shown(output, 2));
+            Assert.Contains("  [Attacker pool]\n", Host.Shown(output, 2));
+            Assert.Contains("  Shield | 100.0% per draw\n", Host.Shown(output, 2));
             Directory.Delete(dir, true);
         }
 
         [Fact]
         public void MatchNumbersStayWithinTheirRanges()
         {
-            var output = Host.Run(Open + "click -5\nclick -5\nclick -5\nclick -5 2\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nwait 0.1\nshow");
+            var output = Host.Run(Host.Open + "click -5\nclick -5\nclick -5\nclick -5 2\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nwait 0.1\nshow");
             var menu = After(output, "show");
             Assert.Contains("  Number of waves: 20\n", menu);
             Assert.Contains("  First wave delay: 0s\n", menu);
@@ -53,13 +50,13 @@ namespace WeldeNo.Tests
         [Fact]
         public void WavesTabAssignsAttackersByAltClickAndDrag()
         {
-            var output = Host.Run(Army + Open + "click Waves\naltclick -20 0\naltclick -20 0\naltclick -20 0\naltclick 0 0\naltdrag -20 5 -20 10\nwait 0.6\nshow\nunits\n"
+            var output = Host.Run(Army + Host.Open + "click Waves\naltclick -20 0\naltclick -20 0\naltclick -20 0\naltclick 0 0\naltdrag -20 5 -20 10\nwait 0.6\nshow\nunits\n"
                 + "click \"2: 0\"\nclick Copy previous\nclick \"3: 0\"\naltdrag -20 5 -20 10\nclick Copy to all waves\nwait 0.1\nshow\nclick Clear wave\nclick Clear all custom waves...\nclick CONFIRM clear custom waves\nwait 0.1\nshow\n"
                 + "click Match\nwait 0.1\nunits");
             Assert.Contains("  [1: 3]\n  [2: 0]\n", After(output, "wait 0.6"));
             Assert.Contains("  2 x Knight\n  1 x Archer\n", After(output, "wait 0.6"));
             Assert.Equal(3, After(output, "wait 0.6").Split(" | selected").Length - 1);
-            var copied = Shown(output, 2);
+            var copied = Host.Shown(output, 2);
             Assert.Contains("  [1: 2]\n  [2: 2]\n  [3: 2]\n  [4: 2]\n", copied);
             Assert.Contains("  1 x Knight\n  1 x Archer\n", copied);
             Assert.Contains("  [1: 0]\n  [2: 0]\n  [3: 0]\n", After(output, "click CONFIRM"));
@@ -69,7 +66,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void ClearingAllWavesNeedsConfirmationWithinFiveSeconds()
         {
-            var output = Host.Run(Army + Open + "click Waves\naltclick -20 0\nclick Clear all custom waves...\nwait 6\nclick CONFIRM clear custom waves\nshow");
+            var output = Host.Run(Army + Host.Open + "click Waves\naltclick -20 0\nclick Clear all custom waves...\nwait 6\nclick CONFIRM clear custom waves\nshow");
             Assert.Contains("no button or toggle \"CONFIRM clear custom waves\"", output);
             Assert.Contains("  [1: 1]\n", After(output, "show"));
         }
@@ -77,7 +74,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void RemovedPickShowsAsMissing()
         {
-            var output = Host.Run(Army + Open + "click Waves\naltclick -20 0\nremove Red 1\nwait 0.6\nshow");
+            var output = Host.Run(Army + Host.Open + "click Waves\naltclick -20 0\nremove Red 1\nwait 0.6\nshow");
             Assert.Contains("  Missing attacker waves: 1 (1 missing)\n", output);
             Assert.Contains("  WARNING: 1 missing placements.\n", output);
         }
@@ -85,7 +82,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void DefenderSwitchEditsDefenderGroupsWithDefenders()
         {
-            var output = Host.Run(Army + Open + "click Defender reinforcements\nclick Waves\nclick Defenders 2\naltclick -20 0\naltclick 0 5\nwait 0.6\nshow\nunits");
+            var output = Host.Run(Army + Host.Open + "click Defender reinforcements\nclick Waves\nclick Defenders 2\naltclick -20 0\naltclick 0 5\nwait 0.6\nshow\nunits");
             Assert.Contains("  Defender wave 1 | 1 units\n", output);
             Assert.Contains("  1 x Shield\n", output);
             Assert.Contains("(0.0, 0.0, 5.0) | speed 0.0 | idle | target - | selected", output);
@@ -95,7 +92,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void RosterTabWeighsUnlockedTypes()
         {
-            var output = Host.Run(Army + Open + "click Endless Siege\nclick Roster\nwait 0.6\nshow\nclick -\nclick + 2\nclick +1 2\nclick +10 2\nwait 0.1\nshow\n"
+            var output = Host.Run(Army + Host.Open + "click Endless Siege\nclick Roster\nwait 0.6\nshow\nclick -\nclick + 2\nclick +1 2\nclick +10 2\nwait 0.1\nshow\n"
                 + "click Reset unlocks\nclick Reset weights\nclick -10\nwait 0.1\nshow\n"
                 + "click +1 2\nclick +1 3\nwait 0.1\nshow");
             var first = After(output, "wait 0.6");
@@ -113,7 +110,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void RosterWeightZeroExcludesAType()
         {
-            var script = Army + Open + "click Endless Siege\nclick Roster\n";
+            var script = Army + Host.Open + "click Endless Siege\nclick Roster\n";
             for (int i = 0; i < 10; i++) script += "click -\n";
             var output = Host.Run(script + "wait 0.1\nshow");
             Assert.Contains("  Archer | Excluded\n", output);
@@ -123,18 +120,18 @@ namespace WeldeNo.Tests
         [Fact]
         public void DefendersTabHoldsSelectedDefenders()
         {
-            var output = Host.Run(Army + Open + "click Defenders\nclick Apply hold position\naltclick -20 0\naltdrag 0 0 0 5\nwait 0.6\nshow\n"
+            var output = Host.Run(Army + Host.Open + "click Defenders\nclick Apply hold position\naltclick -20 0\naltdrag 0 0 0 5\nwait 0.6\nshow\n"
                 + "click Apply hold position\nwait 0.6\nshow\nclick Deselect all\naltclick 0 5\nclick Remove hold\nwait 0.6\nshow");
             Assert.Contains("\"Apply hold position\" is disabled", output);
-            Assert.Contains("  Selected: 2  |  Assigned: 0\n", Shown(output, 1));
-            Assert.Contains("  Selected: 2  |  Assigned: 2\n", Shown(output, 2));
-            Assert.Contains("  Selected: 1  |  Assigned: 1\n", Shown(output, 3));
+            Assert.Contains("  Selected: 2  |  Assigned: 0\n", Host.Shown(output, 1));
+            Assert.Contains("  Selected: 2  |  Assigned: 2\n", Host.Shown(output, 2));
+            Assert.Contains("  Selected: 1  |  Assigned: 1\n", Host.Shown(output, 3));
         }
 
         [Fact]
         public void AdvancedTabBoundsSpawnsAndCap()
         {
-            var script = Open + "click Endless Siege\nclick Advanced\n";
+            var script = Host.Open + "click Endless Siege\nclick Advanced\n";
             for (int i = 0; i < 13; i++) script += "click +\n";
             for (int i = 0; i < 10; i++) script += "click - 2\n";
             var output = Host.Run(script + "click + 2\nwait 0.1\nshow");
@@ -145,7 +142,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void PlacementGuardKeepsMenuClicksAndSelectionsFromPlacing()
         {
-            var output = Host.Run(Open + "place Red Knight -20 0\nclick Waves\naltclick -20 5\npress menu\ndrag -10 -10\nshow\ndrag -15 -12\nrelease\nwait 0.1\nshow\nunits");
+            var output = Host.Run(Host.Open + "place Red Knight -20 0\nclick Waves\naltclick -20 5\npress menu\ndrag -10 -10\nshow\ndrag -15 -12\nrelease\nwait 0.1\nshow\nunits");
             Assert.Contains("> place Red Knight -20 0\n> click Waves\n> altclick -20 5\nplacement blocked\n", output);
             Assert.Contains("> drag -10 -10\n> show\nmenu: (x:794, y:80, width:470, height:565)", output);
             Assert.Contains("pointer target Menu pointer target: active (x:0, y:0, width:1280, height:720)", After(output, "drag -10 -10"));
@@ -156,7 +153,7 @@ namespace WeldeNo.Tests
         /// <summary>Alt stays held from the press to the release, around a loss of focus mid-drag.</summary>
         static IEnumerable<string> DragAcrossAFocusLoss(string focus)
         {
-            foreach (var line in (Army + Open + "click Waves").Split('\n')) yield return line;
+            foreach (var line in (Army + Host.Open + "click Waves").Split('\n')) yield return line;
             UnityEngine.Input.SetKey(UnityEngine.KeyCode.LeftAlt, true);
             foreach (var line in new[] { "press -20 0", focus, "drag -20 10", "release" }) yield return line;
             UnityEngine.Input.SetKey(UnityEngine.KeyCode.LeftAlt, false);
@@ -174,7 +171,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void PicksFollowMovedUnitsAndRebindAfterAReload()
         {
-            var output = Host.Run(Army + Open + "click Waves\naltclick -20 0\naltclick -20 5\nmove Red 1 -25 0\nwait 0.6\nunits\nclick Defenders\naltclick 0 0\nclick Apply hold position\n"
+            var output = Host.Run(Army + Host.Open + "click Waves\naltclick -20 0\naltclick -20 5\nmove Red 1 -25 0\nwait 0.6\nunits\nclick Defenders\naltclick 0 0\nclick Apply hold position\n"
                 + "reload\nwait 0.6\nshow\nclick Waves\nwait 0.6\nshow");
             Assert.Contains("(-25.0, 0.0, 0.0) | speed 0.0 | idle | target - | selected", output);
             Assert.Contains("  Selected: 0  |  Assigned: 0\n", After(output, "reload"));
