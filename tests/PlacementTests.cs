@@ -40,7 +40,7 @@ namespace WeldeNo.Tests
         [Fact]
         public void MatchNumbersStayWithinTheirRanges()
         {
-            var output = Host.Run(Host.Open + "click -5\nclick -5\nclick -5\nclick -5 2\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nclick +\nwait 0.1\nshow");
+            var output = Host.Run(Host.Open + Host.Repeat("click -5", 3) + "click -5 2\n" + Host.Repeat("click +", 11) + "wait 0.1\nshow");
             var menu = After(output, "show");
             Assert.Contains("  Number of waves: 20\n", menu);
             Assert.Contains("  First wave delay: 0s\n", menu);
