@@ -29,6 +29,8 @@ namespace WeldeNo.Tests
             var output = Host.Run("key LeftAlt S\nshow", dir);
             Assert.Contains("  [x] Enable Siege\n", output);
             Assert.Contains("  Number of waves: 3\n", output);
+            File.WriteAllText(file, text.Replace("UnitsPerTick = 4", "UnitsPerTick = 99999999999"));
+            Assert.Contains("  Spawns per tick: 4\n", Host.Run("key LeftAlt S\nclick Enable Siege\nclick Advanced\nshow", dir));
             Directory.Delete(dir, true);
         }
 

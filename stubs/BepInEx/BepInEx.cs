@@ -92,7 +92,7 @@ namespace BepInEx.Configuration
         {
             T value = defaultValue; string text;
             if (stored.TryGetValue(section + "." + key, out text)) {
-                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch (FormatException) { }
+                try { value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); } catch (Exception e) when (e is FormatException || e is OverflowException) { }
             }
             var entry = new ConfigEntry<T>(this, value) { Section = section, Key = key, Description = description };
             entries.Add(entry); Save();
