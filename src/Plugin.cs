@@ -30,7 +30,7 @@ namespace WeldeNo
         ConfigEntry<bool> endlessMode;
         ConfigEntry<int> customWaveCount;
         bool roundEndless;
-        ConfigEntry<int> waveCount;
+        ConfigEntry<int> maximumWaves;
         ConfigEntry<int> spawnBudget;
         ConfigEntry<int> startingUnits;
         ConfigEntry<int> unitsGrowth;
@@ -178,7 +178,7 @@ namespace WeldeNo
             customWaveCount=Config.Bind("Waves","Count",10,"Number of custom waves (1-20).");
             redAttacks=Config.Bind("Rules","RedAttacks",true,"Red attacks; turn off for Blue attacks.");
             defenderReinforcements=Config.Bind("Rules","DefenderReinforcements",false,"Deploy selected defender roster at configured wave intervals.");
-            waveCount=Config.Bind("Waves","MaximumWaves",0,"0 = endless; otherwise stop after this many waves.");
+            maximumWaves=Config.Bind("Waves","MaximumWaves",0,"0 = endless; otherwise stop after this many waves.");
             startingUnits=Config.Bind("Waves","StartingUnits",10,"Number of random attackers in the first wave.");
             unitsGrowth=Config.Bind("Waves","ExtraUnitsPerWave",2,"Additional attackers per wave; 0 keeps wave size fixed.");
             maxAttackers=Config.Bind("Performance","MaxAttackers",100,"Maximum active attacking units for dispatch; native crew and summoned units can still add to this.");
@@ -691,7 +691,7 @@ namespace WeldeNo
             Reconcile(units);
             roundEndless = endlessMode.Value;
             roundAttack = Attack;
-            roundCount = roundEndless ? Mathf.Clamp(waveCount.Value,0,10000) : WaveCount;
+            roundCount = roundEndless ? Mathf.Clamp(maximumWaves.Value,0,10000) : WaveCount;
             roundWait = waitUntilClear.Value;
             roundFirst = Mathf.Clamp(firstDelay.Value,0f,180f);
             roundInterval = Mathf.Clamp(waveInterval.Value,1f,300f);
@@ -1297,7 +1297,7 @@ namespace WeldeNo
             if(endlessMode.Value) {
                 NumberSetting("Starting wave size",startingUnits,1,1,500);
                 NumberSetting("Extra units per wave",unitsGrowth,1,0,100);
-                NumberSetting("Maximum waves (0 = endless)",waveCount,1,0,10000);
+                NumberSetting("Maximum waves (0 = endless)",maximumWaves,1,0,10000);
             }
             else NumberSetting("Number of waves",customWaveCount,1,1,20);
             Seconds("First wave delay",firstDelay,0f,180f);
@@ -1342,7 +1342,7 @@ namespace WeldeNo
                     GUILayout.EndHorizontal();
                     typeWeights[type.Blueprint]=weight;
                     typeFirstWaves[type.Blueprint]=WaveNumberRow("Unlock wave",first);
-                    if(waveCount.Value>0 && first>waveCount.Value && weight>0) Help("Unlock is after final wave.");
+                    if(maximumWaves.Value>0 && first>maximumWaves.Value && weight>0) Help("Unlock is after final wave.");
                     GUILayout.EndVertical();
                 }
                 if(previewRoster.Count==0) Help("Place attackers to populate the roster.");
