@@ -984,7 +984,7 @@ namespace WeldeNo
         /// </summary>
         bool TryCandidate(SpawnRequest request,Vector3 candidate,List<SpawnSpace> live,out SpawnSpace result)
         {
-            var entry=request.Unit; result=null;
+            var entry=request.Entry; result=null;
             var probe=new SpawnSpace{Point=candidate,Radius=entry.Radius,Height=entry.Height};
             // Only spaces within 0.5 height of the raw candidate are tested before snapping; the
             // full test follows once the floor height is known.
@@ -1013,7 +1013,7 @@ namespace WeldeNo
         /// </summary>
         bool TrySpawnPoint(SpawnRequest request,List<SpawnSpace> live,out SpawnSpace space)
         {
-            var entry=request.Unit; int pass=request.Pass; var origin=entry.Position;
+            var entry=request.Entry; int pass=request.Pass; var origin=entry.Position;
             if(pass>=2 && pass%2==0) { var sites=entry.Side==roundAttack?roundGroups[0]:roundDefenderGroups[0]; if(sites.Count>0) origin=sites[(pass/2-1)%sites.Count].Position; }
             if(TryCandidate(request,origin,live,out space)) return true;
             float step=Mathf.Max(1.5f,entry.Radius*1.3f);
@@ -1108,7 +1108,7 @@ namespace WeldeNo
                 int budget=Math.Min(Mathf.Clamp(spawnBudget.Value,1,16),pending.Count), blocked=0, attackersSpawned=0; string lastBlocked="";
                 int activatingAttackers=activating.Count(a=>a.Side==roundAttack);
                 while(budget-- > 0 && pending.Count>0) {
-                    var request=pending.Dequeue(); var entry=request.Unit;
+                    var request=pending.Dequeue(); var entry=request.Entry;
                     if(entry.Side==roundAttack && attackers+activatingAttackers+attackersSpawned>=roundCap) { pending.Enqueue(request); continue; }
                     SpawnSpace space;
                     if(!TrySpawnPoint(request,live,out space)) {
@@ -1562,8 +1562,8 @@ namespace WeldeNo
         }
         sealed class SpawnRequest
         {
-            public Entry Unit; public int Pass; public string Rejection;
-            public SpawnRequest(Entry unit) { Unit=unit; }
+            public Entry Entry; public int Pass; public string Rejection;
+            public SpawnRequest(Entry entry) { Entry=entry; }
         }
         sealed class Activation { public Unit Unit; public float Deadline; public Team Side; public SpawnSpace Space; }
         sealed class SpawnSpace { public Vector3 Point; public float Radius; public float Height; }
