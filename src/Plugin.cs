@@ -612,7 +612,7 @@ namespace WeldeNo
         {
             if (ShieldHasCapture() || selectionReleaseFrame == Time.frameCount) return true;
             if (!ready || !panel || !(Mode() is SandboxGameMode) || Phase() != PlacementPhase) { suppressPlacementUntilRelease=false; return false; }
-            bool down=Input.GetMouseButton(0), altPlacement=enabledMode.Value && EditingPlacementSelection && AltHeld(), overPanel=OverSurvivalPanel(Input.mousePosition);
+            bool down=Input.GetMouseButton(0), altPlacement=enabledMode.Value && EditingPlacementSelection && AltHeld(), overPanel=OverPanel(Input.mousePosition);
             if (!down && suppressPlacementUntilRelease) { selectionReleaseFrame=Time.frameCount; suppressPlacementUntilRelease=false; return true; }
             if (Input.GetMouseButtonDown(0)) suppressPlacementUntilRelease=false;
             if (down && (altPlacement || overPanel)) suppressPlacementUntilRelease=true;
@@ -620,7 +620,7 @@ namespace WeldeNo
         }
         static bool BeforePrimaryPlacement() { var plugin = instance; return plugin == null || !plugin.BlockNativePlacement(); }
         void EndSelectionDrag() { dragActive=false; dragHasMode=false; dragVisited.Clear(); }
-        bool OverSurvivalPanel(Vector3 mouse) { return panel && PanelRect().Contains(new Vector2(mouse.x,Screen.height-mouse.y)); }
+        bool OverPanel(Vector3 mouse) { return panel && PanelRect().Contains(new Vector2(mouse.x,Screen.height-mouse.y)); }
         /// <summary>
         /// The nearest raycast hit on a placed unit wins. Without one, the unit whose point 1.25
         /// above its rig projects within 42 pixels of the cursor is chosen, skipping points behind
@@ -658,17 +658,17 @@ namespace WeldeNo
         {
             if(!alt || !Input.GetMouseButton(0)) { EndSelectionDrag(); return; }
             Vector3 mouse=Input.mousePosition; bool mouseDown=Input.GetMouseButtonDown(0);
-            if(mouseDown) { EndSelectionDrag(); if(OverSurvivalPanel(mouse) || Conflict()!=null) return; dragActive=true; dragWave=editWave; dragHold=EditingHold; dragDefenders=EditingDefenders; dragTeam=EditTeam; dragPrevious=mouse; }
+            if(mouseDown) { EndSelectionDrag(); if(OverPanel(mouse) || Conflict()!=null) return; dragActive=true; dragWave=editWave; dragHold=EditingHold; dragDefenders=EditingDefenders; dragTeam=EditTeam; dragPrevious=mouse; }
             if(!dragActive) return;
             // The drag ends if the tab, wave, side or team changes mid-drag, so picks never land
             // in a list other than the one where it started.
-            if(dragHold!=EditingHold || dragWave!=editWave || dragDefenders!=EditingDefenders || dragTeam!=EditTeam || OverSurvivalPanel(mouse) || Conflict()!=null) { EndSelectionDrag(); return; }
+            if(dragHold!=EditingHold || dragWave!=editWave || dragDefenders!=EditingDefenders || dragTeam!=EditTeam || OverPanel(mouse) || Conflict()!=null) { EndSelectionDrag(); return; }
             if(!mouseDown && Vector3.Distance(dragPrevious,mouse)<1) return;
             var camera=PlacementCamera(); if(camera==null) { EndSelectionDrag(); return; }
             // The path is sampled every 16 pixels, between 1 and 12 samples. Example: a 100-pixel
             // move takes ceil(6.25) = 7 samples.
             var available=PlacementEntries(); int steps=Mathf.Clamp(Mathf.CeilToInt(Vector3.Distance(dragPrevious,mouse)/16f),1,12); int changed=0;
-            for(int s=1;s<=steps;s++) { var sample=Vector3.Lerp(dragPrevious,mouse,s/(float)steps); if(OverSurvivalPanel(sample)) { EndSelectionDrag(); break; } var chosen=PickAt(camera,sample,available); if(PaintUnit(chosen,available)) changed++; }
+            for(int s=1;s<=steps;s++) { var sample=Vector3.Lerp(dragPrevious,mouse,s/(float)steps); if(OverPanel(sample)) { EndSelectionDrag(); break; } var chosen=PickAt(camera,sample,available); if(PaintUnit(chosen,available)) changed++; }
             dragPrevious=mouse; if(changed>0) { Reconcile(null); selectionMessage = dragHold ? holdSelection.Count.ToString()+" defenders selected." : (dragDefenders?"Defender":"Attacker")+" roster: "+EditPicks[editWave].Count.ToString()+" assigned."; }
             else if(mouseDown && !dragHasMode) selectionMessage = "Select a placed "+EditTeam+" unit for this group.";
         }
