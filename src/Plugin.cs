@@ -50,7 +50,7 @@ namespace WeldeNo
         static Plugin instance;
         Harmony harmony, battleHarmony;
         ILHook holdStrideHook;
-        bool battleHooksReady, holdWalkHookReady;
+        bool battleHooksReady, holdStrideHookReady;
         MethodInfo decide;
         bool ready, armed, running, finished, nativeFinish, panel, roundWait;
         Team roundAttack;
@@ -238,7 +238,7 @@ namespace WeldeNo
                         // non-static Move, where Ldarg_0 is the instance.
                         c.Emit(Mono.Cecil.Cil.OpCodes.Ldarg_0); c.Emit(Mono.Cecil.Cil.OpCodes.Ldfld,moveDataField); c.EmitDelegate<Func<DataHandler,bool>>(GuardHoldStride); c.Emit(Mono.Cecil.Cil.OpCodes.Brtrue,ok); c.Emit(Mono.Cecil.Cil.OpCodes.Ret); c.MarkLabel(ok);
                     });
-                    holdWalkHookReady = true; Logger.LogInfo("[Siege] Hold Position native stride gate installed (round-scoped IL hook).");
+                    holdStrideHookReady = true; Logger.LogInfo("[Siege] Hold Position native stride gate installed (round-scoped IL hook).");
                 } catch (Exception e) { Logger.LogWarning("[Siege] Hold Position stride gate unavailable: " + e.Message); }
                 try {
                     battleHarmony.Patch(AccessTools.Method(typeof(SetAnimationByInput),"BatchedUpdate"),postfix:new HarmonyMethod(typeof(Plugin),"GuardHoldGait"){priority=Priority.Last});
@@ -254,7 +254,7 @@ namespace WeldeNo
         void ReleaseBattleHooks()
         {
             bool attempted = battleHarmony != null || holdStrideHook != null;
-            battleHooksReady = false; holdWalkHookReady = false;
+            battleHooksReady = false; holdStrideHookReady = false;
             if (holdStrideHook != null) { try { holdStrideHook.Dispose(); holdStrideHook=null; } catch (Exception e) { Logger.LogError("[Siege] Could not release stride hook: " + e); } }
             if (battleHarmony != null) { try { battleHarmony.UnpatchSelf(); battleHarmony=null; } catch (Exception e) { Logger.LogError("[Siege] Could not release battle patches: " + e); } }
             if (attempted && battleHarmony == null && holdStrideHook == null) Logger.LogInfo("[Siege] Battle movement hooks released; native movement available to other mods.");
@@ -750,7 +750,7 @@ namespace WeldeNo
             // reinforcement group, the first tick would count zero and award the win to the
             // attackers at once.
             if(!PlacedUnits().Any(u=>u.Team==Other(roundAttack) && !templates.Contains(u))) throw new InvalidOperationException("Leave at least one defender outside the reinforcement groups.");
-            InstallBattleHooks(); Logger.LogInfo("[Siege] Hold Position assignments: " + roundHold.Count + " | native stride gate=" + holdWalkHookReady);
+            InstallBattleHooks(); Logger.LogInfo("[Siege] Hold Position assignments: " + roundHold.Count + " | native stride gate=" + holdStrideHookReady);
             hiddenDeploymentTemplates.AddRange(templates);
             armed=true; status = (roundEndless ? "Endless" : "Custom")+" siege prepared: "+roundAttack+" attacks.";
             Logger.LogInfo("[Siege] "+status+". Starting units="+roundUnits+"; extra per wave="+roundGrowth+"; cap="+roundCap);
