@@ -304,7 +304,7 @@ namespace WeldeNo
         /// Returning false makes the emitted IL return before the native Move body. A null
         /// DataHandler lets Move run.
         /// </summary>
-        static bool GuardHoldStride(DataHandler ___data) { if (___data==null || !AssignedHold(___data.unit)) return true; instance.NoteBlock(___data.unit,"stride gate"); StopAssignedWalk(___data.unit); return false; }
+        static bool GuardHoldStride(DataHandler data) { if (data==null || !AssignedHold(data.unit)) return true; instance.NoteBlock(data.unit,"stride gate"); StopAssignedWalk(data.unit); return false; }
         /// <summary>
         /// As a postfix with last priority, this overrides whatever gait the native update picked
         /// for a held unit in the same call.
@@ -373,7 +373,7 @@ namespace WeldeNo
                 var actor = pair.Value;
                 if (!Alive(actor) || actor.data.mainRig==null || actor.api==null || !(actor.api.CurrentTargetingType is Landfall.TABS.AI.Components.Tags.EnemyLeastWeightTargeting) || actor.api.IsPossessed || actor.IsRemotelyControlled || !manager.Exists(pair.Key) || !manager.HasComponent<Landfall.TABS.AI.Components.Tags.HasTargetTag>(pair.Key)) continue;
                 var tag = manager.GetComponentData<Landfall.TABS.AI.Components.Tags.HasTargetTag>(pair.Key);
-                Unit m; if (opponents.TryGetValue(tag.Target,out m) && Alive(m) && !Reserve(m)) continue;
+                Unit target; if (opponents.TryGetValue(tag.Target,out target) && Alive(target) && !Reserve(target)) continue;
                 Unity.Entities.Entity best = Unity.Entities.Entity.Null; float distance=float.PositiveInfinity;
                 foreach (var candidate in opponents) {
                     var other = candidate.Value; if (!Alive(other) || Reserve(other) || other.data.mainRig==null || !manager.Exists(candidate.Key)) continue;
@@ -594,7 +594,7 @@ namespace WeldeNo
             foreach (var pick in savedHold) pick.Bound=null;
             boundHold.Clear(); holdSelection.Clear(); selectedHoldPicks.Clear(); selectedLive.Clear();
         }
-        static void CopyWave(List<WavePick> from, List<WavePick> to) { to.Clear(); foreach(var unit in from) to.Add(CopyPick(unit)); }
+        static void CopyWave(List<WavePick> from, List<WavePick> to) { to.Clear(); foreach(var pick in from) to.Add(CopyPick(pick)); }
         void RefreshGlows()
         {
             if(!enabledMode.Value || Conflict()!=null || Phase()!=PlacementPhase) { ClearGlows(); return; }
@@ -634,7 +634,7 @@ namespace WeldeNo
             if(chosen==null) {
                 float bestDistance=42f*42f;
                 foreach(var unit in available.Keys) { if(unit==null) continue; var center=unit.data!=null && unit.data.mainRig!=null ? unit.data.mainRig.position : unit.transform.position;
-                    Vector3 screen=camera.WorldToScreenPoint(center+Vector3.up*1.25f); if(screen.z<=0) continue; float distance=((Vector2)new Vector2(screen.x-mouse.x,screen.y-mouse.y)).sqrMagnitude;
+                    Vector3 screen=camera.WorldToScreenPoint(center+Vector3.up*1.25f); if(screen.z<=0) continue; float distance=new Vector2(screen.x-mouse.x,screen.y-mouse.y).sqrMagnitude;
                     if(distance<bestDistance) { chosen=unit; bestDistance=distance; } }
             }
             return chosen;
