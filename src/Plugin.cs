@@ -397,14 +397,14 @@ namespace WeldeNo
             {
                 var type = assembly.GetType(name,false); if (type==null) continue;
                 var field = type.GetField("instance",BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic);
-                var instance = field==null?null:field.GetValue(null); if (instance==null) continue;
+                var otherPlugin = field==null?null:field.GetValue(null); if (otherPlugin==null) continue;
                 var enabled = type.GetField("enabledMode",BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic);
-                var value = enabled==null?null:enabled.GetValue(instance) as ConfigEntry<bool>;
+                var value = enabled==null?null:enabled.GetValue(otherPlugin) as ConfigEntry<bool>;
                 if (value!=null && !value.Value) continue;
                 if (name.Contains("Domination"))
                 {
                     var flags = type.GetField("flags",BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic);
-                    var selected = flags==null?null:flags.GetValue(instance) as System.Collections.ICollection;
+                    var selected = flags==null?null:flags.GetValue(otherPlugin) as System.Collections.ICollection;
                     if (selected != null && selected.Count==0) continue;
                 }
                 return name.Split('.')[0];
